@@ -1,0 +1,3 @@
+namespace EFIService.devices
+{
+} // namespace EFIService.devices

@@ -1,0 +1,5 @@
+using System.Runtime.Remoting.Messaging;
+
+namespace EFIService.devices
+{
+} // namespace EFIService.devices

@@ -1,0 +1,7 @@
+using System.ServiceProcess;
+using System.IO.Ports;
+using System.Timers;
+
+namespace EFIService.service
+{
+}
