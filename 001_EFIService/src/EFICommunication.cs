@@ -77,7 +77,7 @@ namespace EFIService
             BaudRate  = DefaultBaudRateHigh;
             ComPortNr = DefaultComPortNr;
 
-            eventLogConsumer = new EFIServiceLogger("EFIServiceSerial", EFILoggingTaskCategory.CommunicationSerial);
+            eventLogConsumer = new EFIServiceLogger("EFIServiceSerial", EFILoggingTaskCategory.SerialCommunicationMessage);
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace EFIService
                                                           serialPort.PortName, this.Connected ? "Connected" : "Disconnected"),
                                                           EventLogEntryType.Information,
                                                           10,
-                                                          EFILoggingTaskCategory.CommunicationSerial);
+                                                          EFILoggingTaskCategory.SerialCommunicationMessage);
 
         }
 
@@ -149,16 +149,17 @@ namespace EFIService
                     // request sent here.
                     lock (_serialPortLock)
                     {
-                        // Clears any signal left by an earlier reply, so that a late answer to an
-                        // earlier request cannot end this wait.
+                        // Clears any signal and answer left by an earlier reply, so that a late answer
+                        // to an earlier request cannot end this wait, and a timeout returns null.
                         answerWaitEvent.Reset();
+                        rxAnswerMessage = null;
 
                         serialPort.WriteLine(aTxMessage.MsgString);
                         if (loggingEnabled)
                             eventLogConsumer.WriteEntry(string.Format(">> " + DateTime.Now.ToString() + "  " + aTxMessage.MsgString),
                                                         EventLogEntryType.Information,
                                                         0,
-                                                        EFILoggingTaskCategory.CommunicationSerial);
+                                                        EFILoggingTaskCategory.SerialCommunicationMessage);
 
                         // DefaultReadTimeout limits only this wait for the answer. The port's own
                         // ReadTimeout is never set.
@@ -187,7 +188,7 @@ namespace EFIService
                     eventLogConsumer.WriteEntry(string.Format("!! " + DateTime.Now.ToString() + $": [ERROR]: EFI Message {aTxMessage.MsgString} returned: {ee.Message}"),
                                                             EventLogEntryType.Error,
                                                             0,
-                                                            EFILoggingTaskCategory.CommunicationSerial);
+                                                            EFILoggingTaskCategory.SerialCommunicationMessage);
                 }
             }
             return rxAnswerMessage;
@@ -211,7 +212,7 @@ namespace EFIService
                               eventLogConsumer.WriteEntry(string.Format(">> " + DateTime.Now.ToString() + "  " + aTxMessage.MsgString),
                                                                 EventLogEntryType.Information,
                                                                 0,
-                                                                EFILoggingTaskCategory.CommunicationSerial);
+                                                                EFILoggingTaskCategory.SerialCommunicationMessage);
                     }
                 }
                 catch (Exception ee)
@@ -219,7 +220,7 @@ namespace EFIService
                     eventLogConsumer.WriteEntry(string.Format("!! " + DateTime.Now.ToString() + "  " + ee.Message),
                                                     EventLogEntryType.Error,
                                                     1,
-                                                    EFILoggingTaskCategory.CommunicationSerial);
+                                                    EFILoggingTaskCategory.SerialCommunicationMessage);
                     throw;
                 }
             }
@@ -246,7 +247,7 @@ namespace EFIService
                         eventLogConsumer.WriteEntry(string.Format("<< " + DateTime.Now.ToString() + "  " + rxString),
                                                                     EventLogEntryType.Information,
                                                                     0,
-                                                                    EFILoggingTaskCategory.CommunicationSerial);
+                                                                    EFILoggingTaskCategory.SerialCommunicationMessage);
 
                     EFISerialMessage rxMsg = new EFISerialMessage(rxString);
 
@@ -285,7 +286,7 @@ namespace EFIService
                         eventLogConsumer.WriteEntry(string.Format("!! " + DateTime.Now.ToString() + "  " + ee.Message),
                                                                 EventLogEntryType.Error,
                                                                 2,
-                                                                EFILoggingTaskCategory.CommunicationSerial);
+                                                                EFILoggingTaskCategory.SerialCommunicationMessage);
                 }
                 catch (IOException eee)
                 {
@@ -293,7 +294,7 @@ namespace EFIService
                         eventLogConsumer.WriteEntry(string.Format("!! " + DateTime.Now.ToString() + "  " + eee.Message),
                                                                 EventLogEntryType.Error,
                                                                 3,
-                                                                EFILoggingTaskCategory.CommunicationSerial);
+                                                                EFILoggingTaskCategory.SerialCommunicationMessage);
                 }
             }
         }
@@ -329,7 +330,7 @@ namespace EFIService
                     eventLogConsumer.WriteEntry(string.Format("!! " + DateTime.Now.ToString() + "  " + ee.Message),
                                                             EventLogEntryType.Error,
                                                             3,
-                                                            EFILoggingTaskCategory.CommunicationSerial);
+                                                            EFILoggingTaskCategory.SerialCommunicationMessage);
                 }
             }
         }

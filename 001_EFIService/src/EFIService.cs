@@ -510,7 +510,7 @@ namespace EFIService
                     register = (int)EFIRegister.BootOperationStatus;
                     mask = 0x0002;
                     break;
-                case SystemHealthElement.KABAReady:
+                case SystemHealthElement.SYMELORReady:
                     register = (int)EFIRegister.BootOperationStatus;
                     mask = 0x0004;
                     break;
@@ -532,7 +532,7 @@ namespace EFIService
         {
             string szSystemCheckStatus = "";
 
-            SystemHealthElement[] chkpointArray = { SystemHealthElement.EFIRunningMode, SystemHealthElement.FPGAReady, SystemHealthElement.HPSReady, SystemHealthElement.KABAReady };
+            SystemHealthElement[] chkpointArray = { SystemHealthElement.EFIRunningMode, SystemHealthElement.FPGAReady, SystemHealthElement.HPSReady, SystemHealthElement.SYMELORReady };
             foreach (SystemHealthElement aHealthElement in chkpointArray)
             {
                 int value;
@@ -543,7 +543,7 @@ namespace EFIService
                     if (aHealthElement != SystemHealthElement.EFIRunningMode)
                     {
                         // The result is a comma-terminated list such as
-                        // "EFIRunningMode:0,FPGAReady:1,HPSReady:1,KABAReady:0,".
+                        // "EFIRunningMode:0,FPGAReady:1,HPSReady:1,SYMELORReady:0,".
                         szSystemCheckStatus += $"{Enum.GetName(typeof(SystemHealthElement), aHealthElement)}:{(value > 0 ? 1 : 0)},";
                     }
                     else
@@ -804,7 +804,7 @@ NOTE: If the COM port number is properly set, then it might be that the EFI HW C
 
         public virtual int ReadRegister(int aRegisterNr)
         {
-            EFISerialMessage txmsg = new EFISerialMessage(EFISerialMessageDescriptor.Read, (ushort)aRegisterNr);
+            EFISerialMessage txmsg = new EFISerialMessage(EFISerialMessageDescriptor.Get, (ushort)aRegisterNr);
             EFISerialMessage rxmsg = _efiCommunication.SendAndReceive(txmsg);
 
             if (rxmsg != null)
@@ -821,7 +821,7 @@ NOTE: If the COM port number is properly set, then it might be that the EFI HW C
 
         public virtual int ReadRegister(int aRegisterNr, out bool readAccessOkay)
         {
-            EFISerialMessage txmsg = new EFISerialMessage(EFISerialMessageDescriptor.Read, (ushort)aRegisterNr);
+            EFISerialMessage txmsg = new EFISerialMessage(EFISerialMessageDescriptor.Get, (ushort)aRegisterNr);
             EFISerialMessage rxmsg = _efiCommunication.SendAndReceive(txmsg);
 
             if (rxmsg != null)
@@ -840,7 +840,7 @@ NOTE: If the COM port number is properly set, then it might be that the EFI HW C
 
         public virtual void WriteRegister(int aRegisterNr, int aRegisterValue, bool bWaitForReply = true)
         {
-            EFISerialMessage txmsg = new EFISerialMessage(EFISerialMessageDescriptor.Write, (ushort)aRegisterNr, (ushort)aRegisterValue);
+            EFISerialMessage txmsg = new EFISerialMessage(EFISerialMessageDescriptor.Set, (ushort)aRegisterNr, (ushort)aRegisterValue);
 
             // With waiting enabled, the reply is discarded, so a failed write is not reported to
             // the caller.

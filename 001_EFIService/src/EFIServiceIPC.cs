@@ -26,7 +26,7 @@ namespace EFIService
         public EFIServiceIPC(EFIService efiInterface) 
         {
             _efiInterface = efiInterface;
-            _efiLogConsumer = new EFIServiceLogger(@"EFIServiceIPC", EFILoggingTaskCategory.EFIServiceIPC);
+            _efiLogConsumer = new EFIServiceLogger(@"EFIServiceIPC", EFILoggingTaskCategory.ServiceIPCMessages);
 
             _efiLogConsumer.WriteEntry("Created thread for EFIService IPC handling", EventLogEntryType.Information, 0, 0);
 
@@ -87,7 +87,7 @@ namespace EFIService
                 @"EFIServiceNotify", 
                 PipeDirection.InOut, 
                 1, // Max connections
-                PipeTransmissionMode.Message
+                PipeTransmissionMode.Byte
                 );
 
             _efiLogConsumer.WriteEntry(
@@ -169,7 +169,7 @@ namespace EFIService
                 @"EFIServiceIPC",
                 PipeDirection.InOut,
                 3, // Max connections
-                PipeTransmissionMode.Message
+                PipeTransmissionMode.Byte
                 );
 
             _efiLogConsumer.WriteEntry(

@@ -11,6 +11,7 @@ namespace EFIService
     public enum EFILoggingTaskCategory : short
     {
         None = 0,
+        Main = 1000,
         ServiceIPCMessages = 3000,
         SerialCommunicationMessage = 5000,
         LEDControlMessage = 6000,
@@ -77,7 +78,12 @@ namespace EFIService
             base.Dispose(disposing);
         }
 
-        public void WriteEntry(String message, EventLogEntryType type, int eventID, short category = 0)
+        public void WriteEntry(String message, EventLogEntryType type, int eventID, EFILoggingTaskCategory category)
+        {
+            WriteEntry(message, type, eventID, (int)category);
+        }
+
+        public void WriteEntry(String message, EventLogEntryType type, int eventID = 0, int category = 0)
         {
             // Zero means use the constructor's category. When logging is disabled that category
             // stays None (0).
@@ -89,7 +95,7 @@ namespace EFIService
             {
                 if (_bEventLogEnabled || type < EventLogEntryType.Information) // if either logging is enabled, or it is a part of normal functioning, log it, else, no point to attempt of write to a disabled log
                 {
-                    eventLog.WriteEntry(message, type, eventID, category);
+                    eventLog.WriteEntry(message, type, eventID, (short)category);
                 }
             }
         }
