@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using EFIService;
 using Xunit;
 
@@ -210,6 +211,36 @@ namespace Tests
             stream.Position = 0;
             Assert.Equal("line 1\nÄ line 2", new StreamString(stream).ReadString());
             Assert.Throws<IOException>(() => new StreamString(stream).ReadString());
+        }
+    }
+
+    public class EFICommunicationTests
+    {
+        [Fact]
+        public void ReconnectListensAgainAndATimeoutGivesNoAnswer()
+        {
+            TestRun.Init();
+            var socat = TestRun.Start("socat", "pty,raw,echo=0,link=COM5 pty,raw,echo=0,link=board5", s => { });
+            try
+            {
+                Assert.True(TestRun.WaitUntil(() => File.Exists("COM5") && File.Exists("board5")));
+                using (var board = new FileStream("board5", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))
+                using (var communication = new EFICommunication { ComPortNr = 5 })
+                {
+                    var request = new EFISerialMessage(EFISerialMessageDescriptor.Get, 0);
+                    communication.Connect(true);
+                    communication.Connect(false);
+                    communication.Connect(true);
+
+                    System.Threading.Tasks.Task.Delay(300).ContinueWith(t => board.Write(Encoding.ASCII.GetBytes("R0001234\r"), 0, 9));
+                    Assert.Equal(0x1234, communication.SendAndReceive(request).Data);
+                    Assert.Null(communication.SendAndReceive(request));    // no answer: not the last one again
+                }
+            }
+            finally
+            {
+                socat.Kill();
+            }
         }
     }
 

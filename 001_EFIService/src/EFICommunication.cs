@@ -56,6 +56,7 @@ namespace EFIService
         public const int DefaultComPortNr    = 4;
         public const int DefaultReadTimeout  = 2000;  // [ms]
         public const int DefaultWriteTimeout = 2000;  // [ms]
+        public const int DefaultListenTimeout = 200;   // [ms]
         #endregion
 
         public EFICommunication()
@@ -89,6 +90,11 @@ namespace EFIService
         {
             if (doConnect && !Connected)
             {
+                // Workers stopped by an earlier disconnect end within DefaultListenTimeout; they
+                // cannot be started again before that.
+                while (rxListener.IsBusy || rxMsgHandler.IsBusy)
+                    Thread.Sleep(10);
+
                 // With the default ComPortNr of 4 this gives "COM4".
                 serialPort.PortName     = string.Format("COM{0}", ComPortNr);   // [COM_]...
                 serialPort.BaudRate     = BaudRate;                             // [Baud]   ... Baud9600
@@ -100,6 +106,7 @@ namespace EFIService
                 serialPort.DataBits     = 8;                                    // 8        ... Not supported
                 serialPort.Handshake    = Handshake.None;                       // None     ... Not supported 
                 serialPort.WriteTimeout = DefaultWriteTimeout;                  // [ms]
+                serialPort.ReadTimeout  = DefaultListenTimeout;                 // [ms] lets the listener see a cancel
 
                 serialPort.Open();
 
@@ -161,8 +168,8 @@ namespace EFIService
                                                         0,
                                                         EFILoggingTaskCategory.SerialCommunicationMessage);
 
-                        // DefaultReadTimeout limits only this wait for the answer. The port's own
-                        // ReadTimeout is never set.
+                        // DefaultReadTimeout limits this wait for the answer. The port's own
+                        // ReadTimeout only wakes the listener.
                         if (!answerWaitEvent.WaitOne(DefaultReadTimeout))
                             throw new EFICommunicationException($"COM{ComPortNr}: Timeout ({DefaultReadTimeout}ms) occurred. No answer received!");
 
@@ -238,8 +245,8 @@ namespace EFIService
             {
                 try
                 {
-                    // No ReadTimeout is set, so ReadLine blocks until a full line arrives or the
-                    // port is closed.
+                    // ReadLine blocks until a full line arrives, the port is closed or
+                    // DefaultListenTimeout passes. Closing the port does not wake it under Mono.
                     string rxString = serialPort.ReadLine();          // Blocking: Wait for the line(n)
 
                     rxString = rxString.Trim();
@@ -287,6 +294,10 @@ namespace EFIService
                                                                 EventLogEntryType.Error,
                                                                 2,
                                                                 EFILoggingTaskCategory.SerialCommunicationMessage);
+                }
+                catch (TimeoutException)
+                {
+                    // No line yet: check for a cancel and listen again.
                 }
                 catch (IOException eee)
                 {

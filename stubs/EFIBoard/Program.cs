@@ -45,19 +45,26 @@ namespace EFIBoard
             Console.WriteLine("EFI board stand-in ready on " + args[0]);
             var received = new StringBuilder();
             int b;
-            while ((b = input.ReadByte()) >= 0)
+            try
             {
-                if (b != '\r' && b != '\n')
+                while ((b = input.ReadByte()) >= 0)
                 {
-                    received.Append((char)b);
-                    continue;
+                    if (b != '\r' && b != '\n')
+                    {
+                        received.Append((char)b);
+                        continue;
+                    }
+                    if (received.Length == 0)
+                        continue;
+                    string request = received.ToString();
+                    received.Clear();
+                    Console.WriteLine("<< " + request);
+                    Answer(request);
                 }
-                if (received.Length == 0)
-                    continue;
-                string request = received.ToString();
-                received.Clear();
-                Console.WriteLine("<< " + request);
-                Answer(request);
+            }
+            catch (IOException)
+            {
+                // the pty pair has gone: the line is cut
             }
             return 0;
         }

@@ -1,6 +1,7 @@
 // Stand-in for the client applications of EFIService; not part of the product. It connects to the
 // notification pipe, then to the command pipe, sends each argument as a command and prints each
-// reply and every notification. After an update command it waits for FW_DONE.
+// reply and every notification. After an update command it waits for FW_DONE; WAIT:<seconds> is
+// not sent, it only listens that long for notifications.
 //
 // Usage: mono EFIClient.exe <command> [command ...]    e.g. BASIC:PING BAT:LOWSIDE:BATTERYRSOC
 using System;
@@ -39,6 +40,11 @@ namespace EFIClient
             var commands = new StreamString(commandPipe);
             foreach (string command in args)
             {
+                if (command.StartsWith("WAIT:"))
+                {
+                    Thread.Sleep(int.Parse(command.Substring(5)) * 1000);
+                    continue;
+                }
                 commands.WriteString(command);
                 string reply = commands.ReadString();
                 Console.WriteLine(command + " -> " + reply);
