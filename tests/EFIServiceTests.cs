@@ -149,7 +149,8 @@ namespace Tests
 
             skip = fixture.BoardReceived().Count;
             fixture.Service.CustomCommand(128);                  // any other command is only logged
-            Assert.False(fixture.BoardGets("S", skip, 500));
+            System.Threading.Thread.Sleep(500);
+            Assert.DoesNotContain(fixture.BoardReceived().Skip(skip), l => l.StartsWith("<< S"));
         }
 
         [Fact]
