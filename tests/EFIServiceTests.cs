@@ -33,6 +33,18 @@ namespace Tests
                              + "\tHardware Info: '17' 'P4.143' '01.2' 'TAA12345678' '2017-08-24' ", client.Send("BASIC:FWVERSION"));
             }
             Assert.Contains("EFI Service Started", fixture.ReadFileLog());
+
+            // Without the log folder the service still starts: only the file log is lost.
+            string logFolder = Path.GetDirectoryName(UpdatePackage("EFIService.log"));
+            Directory.Move(logFolder, logFolder + ".away");
+            try
+            {
+                new EFIService.EFIService().Dispose();
+            }
+            finally
+            {
+                Directory.Move(logFolder + ".away", logFolder);
+            }
         }
 
         [Fact]
@@ -218,7 +230,7 @@ namespace Tests
     public class EFICommunicationTests
     {
         [Fact]
-        public void ReconnectListensAgainAndATimeoutGivesNoAnswer()
+        public void ReconnectListensAgainAndOnlyTheRequestedAnswerIsReturned()
         {
             TestRun.Init();
             var socat = TestRun.Start("socat", "pty,raw,echo=0,link=COM5 pty,raw,echo=0,link=board5", s => { });
@@ -236,6 +248,15 @@ namespace Tests
                     System.Threading.Tasks.Task.Delay(300).ContinueWith(t => board.Write(Encoding.ASCII.GetBytes("R0001234\r"), 0, 9));
                     Assert.Equal(0x1234, communication.SendAndReceive(request).Data);
                     Assert.Null(communication.SendAndReceive(request));    // no answer: not the last one again
+
+                    System.Threading.Tasks.Task.Delay(300).ContinueWith(t => board.Write(Encoding.ASCII.GetBytes("R0011234\r"), 0, 9));
+                    Assert.Null(communication.SendAndReceive(request));    // another register's answer
+
+                    // A refused request ends the wait at once, though nobody subscribed to notifications.
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    System.Threading.Tasks.Task.Delay(300).ContinueWith(t => board.Write(Encoding.ASCII.GetBytes("!0000001\r"), 0, 9));
+                    Assert.Null(communication.SendAndReceive(request));
+                    Assert.True(watch.ElapsedMilliseconds < EFICommunication.DefaultReadTimeout);
                 }
             }
             finally

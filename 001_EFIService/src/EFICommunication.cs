@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Ports;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.Diagnostics;
 using System.ComponentModel;
@@ -22,7 +22,7 @@ namespace EFIService
         private EFISerialMessage   rxAnswerMessage;
 
         private AutoResetEvent     queueWaitEvent;
-        private Queue<EFISerialMessage> rxMsgQueue;
+        private ConcurrentQueue<EFISerialMessage> rxMsgQueue;
 
         private BackgroundWorker   rxListener;
         private BackgroundWorker   rxMsgHandler;
@@ -63,7 +63,7 @@ namespace EFIService
         {
             answerWaitEvent = new AutoResetEvent(false);
             queueWaitEvent  = new AutoResetEvent(false);
-            rxMsgQueue      = new Queue<EFISerialMessage>();
+            rxMsgQueue      = new ConcurrentQueue<EFISerialMessage>();
 
             serialPort   = new SerialPort();
 
@@ -147,8 +147,9 @@ namespace EFIService
         {
             if (this.Connected)
             {
-                // Timeouts and rejected answers are written to the event log and are not rethrown.
-                // Other exceptions, such as a write timeout, still reach the caller.
+                // Timeouts and rejected answers are written to the event log and are not rethrown;
+                // the caller gets null. Other exceptions, such as a write timeout, still reach the
+                // caller.
                 try
                 {
                     // The lock is static, so writes are serialised across all instances. Only one
@@ -188,6 +189,7 @@ namespace EFIService
                         {
                             throw new EFICommunicationException($"Wrong answer decriptor received! Tx:{aTxMessage.MsgString} Rx:{rxAnswerMessage.MsgString}");
                         }
+                        return rxAnswerMessage;
                     }
                 }
                 catch (EFICommunicationException ee)
@@ -198,7 +200,7 @@ namespace EFIService
                                                             EFILoggingTaskCategory.SerialCommunicationMessage);
                 }
             }
-            return rxAnswerMessage;
+            return null;
         }
 
 
@@ -263,14 +265,17 @@ namespace EFIService
                         rxAnswerMessage = rxMsg;
                         answerWaitEvent.Set();
                     }
-                    else if (rxMsg.Descriptor == EFISerialMessageDescriptor.Error && EFIErrorCode.IsComError(rxMsg.Data) && AsyncNoteMsgRx != null)
+                    else if (rxMsg.Descriptor == EFISerialMessageDescriptor.Error && EFIErrorCode.IsComError(rxMsg.Data))
                     {
                         // A communication error ends the pending SendAndReceive wait and is also
-                        // passed to the listeners.
+                        // passed to the listeners, when there are any.
                         rxAnswerMessage = rxMsg;
                         answerWaitEvent.Set();
-                        rxMsgQueue.Enqueue(rxMsg);
-                        queueWaitEvent.Set();
+                        if (AsyncNoteMsgRx != null)
+                        {
+                            rxMsgQueue.Enqueue(rxMsg);
+                            queueWaitEvent.Set();
+                        }
                     }
                     else if ((rxMsg.Descriptor == EFISerialMessageDescriptor.Note ||
                             (rxMsg.Descriptor == EFISerialMessageDescriptor.Error && !EFIErrorCode.IsComError(rxMsg.Data))) &&
@@ -324,9 +329,9 @@ namespace EFIService
                     // whole queue is drained on each wake, so messages that arrived together are
                     // not lost.
                     queueWaitEvent.WaitOne();         // Wait for any unhandled messages
-                    while (rxMsgQueue.Count > 0)      // Work rxMsgQueue as long as there is anything in it
+                    EFISerialMessage rxMsg;
+                    while (rxMsgQueue.TryDequeue(out rxMsg))      // Work rxMsgQueue as long as there is anything in it
                     {
-                        EFISerialMessage rxMsg = rxMsgQueue.Dequeue();
                         MessageArgs msgArgs = new MessageArgs(rxMsg);
                         if ((rxMsg.Descriptor == EFISerialMessageDescriptor.Note ||
                                 rxMsg.Descriptor == EFISerialMessageDescriptor.Error) &&

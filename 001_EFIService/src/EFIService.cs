@@ -65,13 +65,20 @@ namespace EFIService
             if (_bFileLoggingEnabled == true)
             {
                 // The file is created only if absent. Existing logs are appended to, never
-                // truncated.
-                if (!File.Exists(logFilePath))
+                // truncated. A file that cannot be created costs only the file log, not the start.
+                try
                 {
-                    using (StreamWriter streamWriter = File.CreateText(logFilePath))
+                    if (!File.Exists(logFilePath))
                     {
-                        streamWriter.WriteLine("");
+                        using (StreamWriter streamWriter = File.CreateText(logFilePath))
+                        {
+                            streamWriter.WriteLine("");
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    _efiMainLogger.WriteEntry($">> Exception creating log file: {ex.Message}", EventLogEntryType.Error);
                 }
             }
             LogMessage($"EFI Service Class instantiated, Version: {EFIServiceVersion}");
@@ -135,12 +142,16 @@ namespace EFIService
             _efiMainLogger.WriteEntry("EFI Service Stopped", EventLogEntryType.Information);
             LogMessage("EFI Service Stopped");
 
-            if (_efiCommunicationTimer != null)
+            // The timer is stopped before it is disposed so that no further callback fires. The
+            // lock waits for a retry that is running, and one still queued finds no timer.
+            lock (_efiCommunication)
             {
-                // The timer is stopped before it is disposed so that no further callback fires.
-                _efiCommunicationTimer.Change(-1, -1);
-                _efiCommunicationTimer.Dispose();
-                _efiCommunicationTimer = null;
+                if (_efiCommunicationTimer != null)
+                {
+                    _efiCommunicationTimer.Change(-1, -1);
+                    _efiCommunicationTimer.Dispose();
+                    _efiCommunicationTimer = null;
+                }
             }
 
             // Disconnect comes after the timer is cleared, so a retry cannot run against the
@@ -570,10 +581,9 @@ namespace EFIService
             //
             try
             {
-                // If the Parameters key is missing, GetValue returns null and Convert yields 0,
-                // not the default. The default applies only when the key exists but the value does
-                // not.
-                _comPortNr = Convert.ToInt32(Registry.GetValue(registryKey, "EFIComPortNumber", DEFAULT_EFI_PORT_NUMBER));
+                // If the Parameters key is missing, GetValue returns null, so the default applies
+                // to a missing key as well as to a missing value.
+                _comPortNr = Convert.ToInt32(Registry.GetValue(registryKey, "EFIComPortNumber", DEFAULT_EFI_PORT_NUMBER) ?? DEFAULT_EFI_PORT_NUMBER);
 
                 _efiMainLogger.WriteEntry($"COM Port ID from registry: COM{_comPortNr}", EventLogEntryType.Information);
             }
@@ -588,7 +598,7 @@ namespace EFIService
             try
             {
                 // If this read fails, baudrate keeps 115200.
-                baudrate = Convert.ToInt32(Registry.GetValue(registryKey, "EFIComPortBaudrate", 115200));
+                baudrate = Convert.ToInt32(Registry.GetValue(registryKey, "EFIComPortBaudrate", 115200) ?? 115200);
 
                 _efiMainLogger.WriteEntry($"COM Port Baudrate from registry: {baudrate}", EventLogEntryType.Information);
             }
@@ -612,8 +622,6 @@ namespace EFIService
 
         private void RetryConnectToEFI(object state)
         {
-            _efiReconnectAttempt++;
-
             try
             {
                 // Serializes timer callbacks on the communication object. A Connect that takes
@@ -621,6 +629,11 @@ namespace EFIService
                 // ConnectToEFI at the same time.
                 lock (this._efiCommunication)
                 {
+                    // A callback queued behind the one that stopped the timer has nothing to do.
+                    if (_efiCommunicationTimer == null)
+                        return;
+                    _efiReconnectAttempt++;
+
                     // The attempt counter is incremented before this check, so when the attempts
                     // run out the logged count is 21, not 20. Once the port is connected, or the
                     // limit is passed, the timer is stopped and cleared, so no further callback
@@ -688,7 +701,7 @@ NOTE: If the COM port number is properly set, then it might be that the EFI HW C
                         int baudrate = 115200;
                         try
                         {
-                            baudrate = Convert.ToInt32(Registry.GetValue(registryKey, "EFIComPortBaudrate", 115200));
+                            baudrate = Convert.ToInt32(Registry.GetValue(registryKey, "EFIComPortBaudrate", 115200) ?? 115200);
 
                             _efiMainLogger.WriteEntry($"COM Port Baudrate from registry: {baudrate}", EventLogEntryType.Information);
                         }
@@ -826,8 +839,8 @@ NOTE: If the COM port number is properly set, then it might be that the EFI HW C
 
             if (rxmsg != null)
             {
-                // A reply with a different descriptor, e.g. an error, counts as failed, yet its
-                // data is still returned.
+                // SendAndReceive gives only a Return from the requested address; an error or any
+                // other reply comes back as null.
                 readAccessOkay = rxmsg.Descriptor == EFISerialMessageDescriptor.Return;
                 return rxmsg.Data;
             }
@@ -934,7 +947,7 @@ NOTE: If the COM port number is properly set, then it might be that the EFI HW C
                     // writes. Any failure is silently dropped.
                     using (StreamWriter streamWriter = File.AppendText(logFilePath))
                     {
-                        streamWriter.WriteLine(string.Format(DateTime.Now.ToString() + ":  " + msg));
+                        streamWriter.WriteLine(DateTime.Now.ToString() + ":  " + msg);
                     }
                 }
                 catch (Exception)

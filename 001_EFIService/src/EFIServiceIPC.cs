@@ -70,6 +70,22 @@ namespace EFIService
 
             if (_efiNotificationsWorker.WorkerSupportsCancellation) 
                 _efiNotificationsWorker.CancelAsync();
+
+            // A worker waiting for a notification or for a client sees the cancel only once it
+            // wakes up: signal the queue and connect to each pipe once.
+            _efiNotificationEvent.Set();
+            foreach (string szPipeName in new[] { @"EFIServiceNotify", @"EFIServiceIPC" })
+            {
+                try
+                {
+                    using (NamedPipeClientStream wakeUpClient = new NamedPipeClientStream(".", szPipeName))
+                        wakeUpClient.Connect(100);
+                }
+                catch (Exception)
+                {
+                    // the pipe is busy with a client, so its worker is not waiting for one
+                }
+            }
         }
 
         public void SendNotificationToClient(string szNotification)
@@ -111,7 +127,7 @@ namespace EFIService
                     $@"[NOTIF IPC]: {metathrashcount} notifications were purged",
                     EventLogEntryType.Information, 20, 0);
 
-                while (isConnected)
+                while (isConnected && !_efiNotificationsWorker.CancellationPending)
                 {
                     try
                     {

@@ -117,6 +117,7 @@ namespace EFIService
                 {
                     NotifyClientOnUpdateProgress(@"[ERROR]: Not able to read loader checksum register");
                     updateState = UpdateStates.UPDATE_ERROR_PACKAGE_ERROR;
+                    fs.Close();
                     FinalizeUpdate();
                     return;
                 }
@@ -131,6 +132,7 @@ namespace EFIService
                 {
                     NotifyClientOnUpdateProgress(@"[ERROR]: Not able to read Runware checksum register");
                     updateState = UpdateStates.UPDATE_ERROR_PACKAGE_ERROR;
+                    fs.Close();
                     FinalizeUpdate();
                     return;
                 }
