@@ -28,6 +28,7 @@ namespace Tests
                             + "UWF_Overlay.AvailableSpace=904|UWF_Overlay.WarningOverlayThreshold=768|UWF_Overlay.CriticalOverlayThreshold=960|"
                             + "UWF_OverlayConfig.0.CurrentSession=False|UWF_OverlayConfig.0.MaximumSize=2048|"
                             + "UWF_OverlayConfig.1.CurrentSession=True|UWF_OverlayConfig.1.Type=1|UWF_OverlayConfig.1.MaximumSize=1024|";
+        const string VolumeWithoutDriveLetter = "UWF_Volume.3.CurrentSession=True|UWF_Volume.3.DriveLetter=|UWF_Volume.3.Protected=False|";
 
         readonly string stateFile = Path.Combine(TestRun.Folder, "uwf-state-" + Guid.NewGuid().ToString("N"));
         readonly string messagesFile = Path.Combine(TestRun.Folder, "procman-" + Guid.NewGuid().ToString("N"));
@@ -147,7 +148,7 @@ namespace Tests
         [Fact]
         public void ProtectSystemVolumeTouchesOnlyTheNextSessionOfC()
         {
-            State(Filter + Volumes.Replace("UWF_Volume.0.Protected=True", "UWF_Volume.0.Protected=False"));
+            State(Filter + VolumeWithoutDriveLetter + Volumes.Replace("UWF_Volume.0.Protected=True", "UWF_Volume.0.Protected=False"));
             service.Start();
 
             service.CustomCommand(131);
@@ -159,7 +160,7 @@ namespace Tests
         [Fact]
         public void VerifyExclusionListOutcomes()
         {
-            State(Filter + Volumes);
+            State(Filter + VolumeWithoutDriveLetter + Volumes);
             using (var management = new UWFManagement(service))
             {
                 Assert.True(management.VerifyExclusionList());
@@ -169,6 +170,10 @@ namespace Tests
                 Assert.Contains("[ERROR]: Exclusion list is empty!", Log());
 
                 State(Filter + Volumes.Replace("UWF_Volume.0.Protected=True", "UWF_Volume.0.Protected="));
+                Assert.False(management.VerifyExclusionList());
+                Assert.Contains("[ERROR]: System Volume is NOT Protected!", Log());
+                State(Filter + Volumes.Replace("UWF_Volume.0.Protected=True", "UWF_Volume.0.Protected=False"));
+                File.Delete(logFile);
                 Assert.False(management.VerifyExclusionList());
                 Assert.Contains("[ERROR]: System Volume is NOT Protected!", Log());
 

@@ -298,10 +298,10 @@ namespace ProcmanHelperSvc
                 // instance is changed; if none matches, 0 is returned with nothing done.
                 foreach (ManagementObject _volume in UWF_Volume.GetInstances())
                 {
-                    ProcmanHelper.LogMessage(string.Format("Disk {0}, CurrentSession {1}", _volume["DriveLetter"].ToString(),
+                    ProcmanHelper.LogMessage(string.Format("Disk {0}, CurrentSession {1}", Convert.ToString(_volume["DriveLetter"]),
                         _volume["CurrentSession"].ToString()));
                     // System Volume (C:) and we are NOT in the current session..
-                    if ((_volume["DriveLetter"].ToString() == UWF_SYSTEM_PARTITION) &&
+                    if ((Convert.ToString(_volume["DriveLetter"]) == UWF_SYSTEM_PARTITION) &&
                         _volume["CurrentSession"].Equals(false))
                     {
                         // Invoke method and retrieve result, IDE claims Protect() does not take params..
@@ -348,10 +348,10 @@ namespace ProcmanHelperSvc
                 foreach (ManagementObject _volume in UWF_Volume.GetInstances())
                 {
                     // Filter System Volume (C:) info we are in the current session..
-                    if ((_volume["DriveLetter"].ToString() == UWF_SYSTEM_PARTITION) && _volume["CurrentSession"].Equals(true))
+                    if ((Convert.ToString(_volume["DriveLetter"]) == UWF_SYSTEM_PARTITION) && _volume["CurrentSession"].Equals(true))
                     {
                         // In default state Protected property is set to false.
-                        if (_volume["Protected"] == null)
+                        if ((_volume["Protected"] == null) || _volume["Protected"].Equals(false))
                         {
                             ProcmanHelper.LogMessage($"[ERROR]: System Volume is NOT Protected! UWF is in Default state and should be configured!");
                             return false;
