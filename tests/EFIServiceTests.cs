@@ -158,6 +158,7 @@ namespace Tests
             fixture.Service.CustomCommand(250);
             Assert.True(fixture.BoardGets("S0080004", skip));
             fixture.Service.WriteRegister(0, 0);
+            Assert.True(fixture.BoardGets("S0000000", skip));    // the board's output may lag its answer
 
             skip = fixture.BoardReceived().Count;
             fixture.Service.CustomCommand(128);                  // any other command is only logged
