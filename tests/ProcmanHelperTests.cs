@@ -80,7 +80,8 @@ namespace Tests
         void OverlayEvent(int id, int consumption, int available)
         {
             TestRun.Run("mono", $"{TestRun.BinFile("uwfvol.exe")} {id} {consumption} {available}");
-            Assert.True(TestRun.WaitUntil(() => Log().Contains($"Mgs: ID - {id},") && Log().Contains($"New AvailableSpace:     {available}")));
+            Assert.True(TestRun.WaitUntil(() => Log().Contains($"Mgs: ID - {id},") && Log().Contains($"New AvailableSpace:     {available}")
+                                                && (id > 3 || RegistryValue(ProcmanHelperKeyID.UWFOverlayConsumption) == consumption)));    // the handler's last step
         }
 
         [Fact]
