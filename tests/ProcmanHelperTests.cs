@@ -67,9 +67,18 @@ namespace Tests
             return service.RegistrySettings.GetProcmanHelperKeyValue(key);
         }
 
+        /// <summary>
+        /// Read by another process: under Mono a handle open here would keep its share mode on the
+        /// file, and the handler's next File.AppendText would fail and lose its line.
+        /// </summary>
         string Log()
         {
-            return File.Exists(logFile) ? File.ReadAllText(logFile) : "";
+            using (var cat = Process.Start(new ProcessStartInfo("cat", logFile) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string text = cat.StandardOutput.ReadToEnd();
+                cat.WaitForExit();
+                return text;
+            }
         }
 
         string[] Messages()
