@@ -77,7 +77,7 @@ namespace Tests
 
         public string ReadFileLog()
         {
-            return File.ReadAllText(Path.Combine(TestRun.Folder, "C:", "alrinorBatches", "EFIService", "EFIService.log"));
+            return TestRun.ReadLog(Path.Combine(TestRun.Folder, "C:", "alrinorBatches", "EFIService", "EFIService.log"));
         }
 
         public static FieldInfo Field(object owner, string name)

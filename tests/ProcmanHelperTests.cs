@@ -67,18 +67,9 @@ namespace Tests
             return service.RegistrySettings.GetProcmanHelperKeyValue(key);
         }
 
-        /// <summary>
-        /// Read by another process: under Mono a handle open here would keep its share mode on the
-        /// file, and the handler's next File.AppendText would fail and lose its line.
-        /// </summary>
         string Log()
         {
-            using (var cat = Process.Start(new ProcessStartInfo("cat", logFile) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-            {
-                string text = cat.StandardOutput.ReadToEnd();
-                cat.WaitForExit();
-                return text;
-            }
+            return TestRun.ReadLog(logFile);
         }
 
         string[] Messages()

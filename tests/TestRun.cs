@@ -38,6 +38,21 @@ namespace Tests
                 process.WaitForExit();
         }
 
+        /// <summary>
+        /// Reads a log that a service appends to, through another process: under Mono a handle open
+        /// here would keep its share mode on the file, and the service's next File.AppendText would
+        /// fail and lose its line. A missing file reads as "".
+        /// </summary>
+        public static string ReadLog(string path)
+        {
+            using (var cat = Process.Start(new ProcessStartInfo("cat", path) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string text = cat.StandardOutput.ReadToEnd();
+                cat.WaitForExit();
+                return text;
+            }
+        }
+
         public static Process Start(string program, string arguments, Action<string> onOutput)
         {
             var process = new Process { StartInfo = new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = Folder, RedirectStandardOutput = true } };
