@@ -42,7 +42,7 @@ namespace EFIService
 
             _efiCommunicationTimer = null;
 
-            _efiMainLogger = new EFIServiceLogger("EFIServiceMain", (EFILoggingTaskCategory)EFILoggingTaskCategory.Main);
+            _efiMainLogger = new EFIServiceLogger("EFIServiceMain", EFILoggingTaskCategory.Main);
             _bSoftResetInProgress = false;
             _efiMainLogger.WriteEntry($"EFI Service Class instantiated, Version: {EFIServiceVersion}", EventLogEntryType.Information, 0);
 
@@ -330,7 +330,7 @@ namespace EFIService
                 int aVersId = ReadRegister((int)EFIRegister.MetaDataFlashRegister);
                 int major = (aVersId & 0xF000) >> 12;
                 int minor = (aVersId & 0x0F00) >> 8;
-                int build = (int)(aVersId & 0x00FF);
+                int build = aVersId & 0x00FF;
                 return new Version(major, minor, build);
             }
         }

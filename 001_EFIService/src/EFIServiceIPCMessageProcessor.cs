@@ -58,8 +58,6 @@ namespace EFIService
 
         public bool Process()
         {
-            int msgLength = CommandString.Length;
-
             string[] szHeader = CommandString.Split(CommandSeparators, StringSplitOptions.RemoveEmptyEntries);
 
             if (szHeader.Length == 0)

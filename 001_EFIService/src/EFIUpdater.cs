@@ -361,7 +361,7 @@ namespace EFIService
                 for (; (iii + 1) < fileLength; iii += 2)
                 {
 
-                    int inpercentage = (int)(((float)iii / (float)fileLength) * 100.0f);
+                    int inpercentage = (int)(((float)iii / fileLength) * 100.0f);
 
                     if (inpercentage != percentage)
                     {

@@ -266,8 +266,6 @@ namespace ProcmanHelperSvc
         {
             // This method always reports 0; a failure while reading the overlay shows up as an
             // exception, not as a return code.
-            const int retCode = 0;
-
             ProcmanHelper.LogMessage(">> " + MethodBase.GetCurrentMethod().Name);
             // Get current status of overlay configuration.
             ProcmanHelper.LogMessage("Current UWF Overlay Properties:");
@@ -280,7 +278,7 @@ namespace ProcmanHelperSvc
             ProcmanHelper.LogMessage(string.Format("\tOverlayConsumption:        {0}", UWF_Overlay.OverlayConsumption));
             ProcmanHelper.LogMessage(string.Format("\tAvailableSpace:            {0}", UWF_Overlay.AvailableSpace));
 
-            return (UInt32)retCode;
+            return 0;
         }
 
         /// <summary>
