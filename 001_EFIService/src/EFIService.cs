@@ -261,7 +261,7 @@ namespace EFIService
             {
                 if (value == true)
                 {
-                    this.WriteRegister(58, 0x0002);
+                    this.WriteRegister(BaseBoardRegisters.RegOffsetSystemControl, BaseBoardRegisters.RegMaskSystemControlSysShutDown);
                 }
             }
         }
@@ -280,13 +280,13 @@ namespace EFIService
                     // be read, nothing is written.
                     if (GetSystemHealthElementStatus(SystemHealthElement.EFIRunningMode, out eFIValue))
                     {
-                        if (eFIValue == 1)
+                        if (eFIValue == BaseBoardRegisters.RegValueModuleTypeIdentRunningModeLoader)
                         {
-                            this.WriteRegister(8, 0x0004);
+                            this.WriteRegister(BaseBoardRegisters.RegOffsetFlashControl, BaseBoardRegisters.RegMaskFlashControlReBoot);
                         }
-                        else if (eFIValue == 0)
+                        else if (eFIValue == BaseBoardRegisters.RegValueModuleTypeIdentRunningModeRunware)
                         {
-                            this.WriteRegister(58, 0x0001);
+                            this.WriteRegister(BaseBoardRegisters.RegOffsetSystemControl, BaseBoardRegisters.RegMaskSystemControlForceSysRst);
                         }
                         else
                         {
@@ -295,7 +295,7 @@ namespace EFIService
                             _efiMainLogger.WriteEntry(szErrorMsg, EventLogEntryType.Error, 1000);
                             LogMessage(szErrorMsg, true);
 
-                            this.WriteRegister(58, 0x0001); // Set it to normal state...
+                            this.WriteRegister(BaseBoardRegisters.RegOffsetSystemControl, BaseBoardRegisters.RegMaskSystemControlForceSysRst); // Set it to normal state...
                         }
                     }
                 }
@@ -313,9 +313,9 @@ namespace EFIService
                 int aVersId = ReadRegister((int)EFIRegister.RunwareMetaData);
                 // The 16-bit value holds major in bits 12-15, minor in bits 8-11 and build in bits
                 // 0-7. For example, 0x1203 gives 1.2.3, and builds range 0..255.
-                int major = (aVersId & 0xF000) >> 12;
-                int minor = (aVersId & 0x0F00) >> 8;
-                int build = aVersId & 0x00FF;
+                int major = (aVersId & BaseBoardRegisters.RegMaskRelease) >> BaseBoardRegisters.RegShiftRelease;
+                int minor = (aVersId & BaseBoardRegisters.RegMaskVersion) >> BaseBoardRegisters.RegShiftVersion;
+                int build = aVersId & BaseBoardRegisters.RegMaskSubVersion;
                 return new Version(major, minor, build);
             }
         }
@@ -328,9 +328,9 @@ namespace EFIService
             get
             {
                 int aVersId = ReadRegister((int)EFIRegister.MetaDataFlashRegister);
-                int major = (aVersId & 0xF000) >> 12;
-                int minor = (aVersId & 0x0F00) >> 8;
-                int build = aVersId & 0x00FF;
+                int major = (aVersId & BaseBoardRegisters.RegMaskRelease) >> BaseBoardRegisters.RegShiftRelease;
+                int minor = (aVersId & BaseBoardRegisters.RegMaskVersion) >> BaseBoardRegisters.RegShiftVersion;
+                int build = aVersId & BaseBoardRegisters.RegMaskSubVersion;
                 return new Version(major, minor, build);
             }
         }
@@ -342,9 +342,9 @@ namespace EFIService
         {
             get
             {
-                int aVersId = ReadRegister(1);
+                int aVersId = ReadRegister(BaseBoardRegisters.RegOffsetRegisterInfo);
                 // The count sits in the high byte of register 1. For example, 0x2A00 gives 42.
-                int count = (aVersId & 0xFF00) >> 8;
+                int count = (aVersId & BaseBoardRegisters.RegMaskRegisterInfoRegisterCount) >> BaseBoardRegisters.RegShiftRegisterInfoRegisterCount;
                 return count;
             }
         }
@@ -360,11 +360,11 @@ namespace EFIService
                 {
                     // Enabling and disabling write different bit patterns to the same register
                     // rather than one bit set or cleared.
-                    WriteRegister((int)EFIRegister.BootConfiguration, 0x0080);
+                    WriteRegister((int)EFIRegister.BootConfiguration, BaseBoardRegisters.RegMaskSystemControlSetAutoRun);
                 }
                 else
                 {
-                    WriteRegister((int)EFIRegister.BootConfiguration, unchecked((int)0x8000));
+                    WriteRegister((int)EFIRegister.BootConfiguration, BaseBoardRegisters.RegMaskSystemControlClrAutoRun);
                 }
                 // allow eeprom to store configuration...
                 Thread.Sleep(50);
@@ -373,7 +373,7 @@ namespace EFIService
             {
                 // This value not useful, read back from EFI-EEPROM directly
                 uint theAutoRunConfig = (uint)ReadRegister((int)EFIRegister.BootConfigurationStatus);
-                return ((theAutoRunConfig & 0x0080) == 0x0080);
+                return ((theAutoRunConfig & BaseBoardRegisters.RegMaskSystemStatusAutoRunSet) == BaseBoardRegisters.RegMaskSystemStatusAutoRunSet);
             }
         }
 
@@ -446,23 +446,23 @@ namespace EFIService
             {
                 case HardwareInfoField.HardwareIdent:
                     startReg = (int)EFIRegister.HardwareIdent;
-                    regCount = 1;
+                    regCount = BaseBoardRegisters.RegCountModuleHwIdent;
                     break;
                 case HardwareInfoField.ArticleNumber:
                     startReg = (int)EFIRegister.ArticleNumber;
-                    regCount = 3;
+                    regCount = BaseBoardRegisters.RegCountModuleArticleNo;
                     break;
                 case HardwareInfoField.HardwareVersion:
                     startReg = (int)EFIRegister.HardwareVersion;
-                    regCount = 2;
+                    regCount = BaseBoardRegisters.RegCountModuleHwVersion;
                     break;
                 case HardwareInfoField.TraceIdent:
                     startReg = (int)EFIRegister.TraceIdent;
-                    regCount = 11;
+                    regCount = BaseBoardRegisters.RegCountModuleTraceIdent;
                     break;
                 case HardwareInfoField.ProductionDate:
                     startReg = (int)EFIRegister.ProductionDate;
-                    regCount = 5;
+                    regCount = BaseBoardRegisters.RegCountModuleProdDate;
                     break;
                 // An unknown field is logged and yields an empty string, not an exception.
                 default:
@@ -511,19 +511,19 @@ namespace EFIService
             {
                 case SystemHealthElement.EFIRunningMode:
                     register = (int)EFIRegister.FlashStateMachineAddress;
-                    mask = 0x0003;
+                    mask = BaseBoardRegisters.RegMaskModuleTypeIdentRunningMode;
                     break;
                 case SystemHealthElement.FPGAReady:
                     register = (int)EFIRegister.BootOperationStatus;
-                    mask = 0x0001;
+                    mask = BaseBoardRegisters.RegMaskSystemStatusFPGAReadySet;
                     break;
                 case SystemHealthElement.HPSReady:
                     register = (int)EFIRegister.BootOperationStatus;
-                    mask = 0x0002;
+                    mask = BaseBoardRegisters.RegMaskSystemStatusHPSReadySet;
                     break;
                 case SystemHealthElement.SYMELORReady:
                     register = (int)EFIRegister.BootOperationStatus;
-                    mask = 0x0004;
+                    mask = BaseBoardRegisters.RegMaskSystemStatusSYMELORReadySet;
                     break;
                 default:
                     return false;
@@ -757,14 +757,14 @@ NOTE: If the COM port number is properly set, then it might be that the EFI HW C
 
             // A wrong running mode is only logged. The connection stays open and no exception is
             // raised.
-            if (eFIValue != 0)
+            if (eFIValue != BaseBoardRegisters.RegValueModuleTypeIdentRunningModeRunware)
             {
                 switch (eFIValue)
                 {
-                    case 1:
+                    case BaseBoardRegisters.RegValueModuleTypeIdentRunningModeLoader:
                         szEFIModeString = "[EFI Loader]";
                         break;
-                    case 2:
+                    case BaseBoardRegisters.RegValueModuleTypeIdentRunningModeLoaderUpdate:
                         szEFIModeString = "[EFI Loader Update]";
                         break;
                     default:
@@ -792,7 +792,7 @@ NOTE: If the COM port number is properly set, then it might be that the EFI HW C
 
             // UUID, AutoRun and the hardware fields are read only in normal runware mode (0). In
             // loader modes the string holds just the mode and the two versions.
-            if (eFIValue == 0)
+            if (eFIValue == BaseBoardRegisters.RegValueModuleTypeIdentRunningModeRunware)
             {
                 _szKABAModuleInformation += $"\tUUID: 0x{UniqueId:x8}" + "\n";
                 _szKABAModuleInformation += $"\tAutoRun flag: {AutoRun}" + "\n";
