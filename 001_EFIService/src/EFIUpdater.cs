@@ -111,7 +111,7 @@ namespace EFIService
 
             if (bUpdateLoader)
             {
-                pkgCHecksum = _efiInterface.ReadRegister(5, out wasOK); // loader checksum register
+                pkgCHecksum = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetLoaderChkSum, out wasOK); // loader checksum register
 
                 if (!wasOK)
                 {
@@ -126,7 +126,7 @@ namespace EFIService
             }
             else
             {
-                pkgCHecksum = _efiInterface.ReadRegister(3, out wasOK); // runware checksum register
+                pkgCHecksum = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetRunwareChkSum, out wasOK); // runware checksum register
 
                 if (!wasOK)
                 {
@@ -176,7 +176,7 @@ namespace EFIService
 
                 int tempmem;
                 // read command register to change mode
-                tempmem = _efiInterface.ReadRegister(0, out wasOK);
+                tempmem = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetModuleTypeIdent, out wasOK);
                 if (wasOK)
                 {
                     if ((tempmem & 1) != 1)
@@ -185,11 +185,11 @@ namespace EFIService
                         // BIT1 EFI mode is set in case of a firmware update
                         if (bUpdateLoader)
                         {
-                            _efiInterface.WriteRegister(8, 0x0800, true); // BOOTLOADER_BIT2: Enables firmware update mode
+                            _efiInterface.WriteRegister(BaseBoardRegisters.RegOffsetFlashControl, BaseBoardRegisters.RegMaskFlashControlSwToLdrUpdate, true); // BOOTLOADER_BIT2: Enables firmware update mode
                         }
                         else
                         {
-                            _efiInterface.WriteRegister(8, 0x2000, true); // RUNWARE_BIT13: Enables firmware update mode
+                            _efiInterface.WriteRegister(BaseBoardRegisters.RegOffsetFlashControl, BaseBoardRegisters.RegMaskFlashControlJumpToLdr, true); // RUNWARE_BIT13: Enables firmware update mode
                         }
                     }
                 }
@@ -203,7 +203,7 @@ namespace EFIService
 
                 System.Threading.Thread.Sleep(500);
                 // read command register to check mode
-                tempmem = _efiInterface.ReadRegister(0, out wasOK);
+                tempmem = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetModuleTypeIdent, out wasOK);
 
                 if (wasOK)
                 {
@@ -244,7 +244,7 @@ namespace EFIService
                 System.Threading.Thread.Sleep(500);
                 // read flash state register to get confirmation that flash is in flash mode
                 NotifyClientOnUpdateProgress(@"Checking flash State before erase.");
-                tempmem = _efiInterface.ReadRegister(9, out wasOK);
+                tempmem = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetFlashStatus, out wasOK);
 
                 if (wasOK)
                 {
@@ -270,17 +270,17 @@ namespace EFIService
                 // state >> Bit15: LoaderErase; BIT14 RunwareErase
                 if (bUpdateLoader)
                 {
-                    _efiInterface.WriteRegister(8, 0x8000, true); // LOADER_BIT15
+                    _efiInterface.WriteRegister(BaseBoardRegisters.RegOffsetFlashControl, BaseBoardRegisters.RegMaskFlashControlEraseLdr, true); // LOADER_BIT15
                 }
                 else
                 {
-                    _efiInterface.WriteRegister(8, 0x4000, true); // RUNWARE_BIT14
+                    _efiInterface.WriteRegister(BaseBoardRegisters.RegOffsetFlashControl, BaseBoardRegisters.RegMaskFlashControlEraseRw, true); // RUNWARE_BIT14
                 }
 
                 System.Threading.Thread.Sleep(500);
                 // after erasing read flash state register to get confirmation that flash is empty
                 NotifyClientOnUpdateProgress(@"Checking flash State after erase.");
-                tempmem = _efiInterface.ReadRegister(9, out wasOK);
+                tempmem = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetFlashStatus, out wasOK);
 
                 if (wasOK)
                 {
@@ -317,7 +317,7 @@ namespace EFIService
                 System.Threading.Thread.Sleep(500);
                 // flash pointer should be in the correct state after erasing the flash, test it
                 NotifyClientOnUpdateProgress(@"Checking current flash pointer.");
-                tempmem = _efiInterface.ReadRegister(10, out wasOK);
+                tempmem = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetFlashAddressLw, out wasOK);
 
                 if (wasOK)
                 {
@@ -378,14 +378,14 @@ namespace EFIService
 
                     UInt16 dataWord = BitConverter.ToUInt16(wordBytes, 0);
 
-                    _efiInterface.WriteRegister(12, dataWord, true);
+                    _efiInterface.WriteRegister(BaseBoardRegisters.RegOffsetFlashData, dataWord, true);
                 }
 
                 NotifyClientOnUpdateProgress("Flash write completed");
 
                 // flash pointer low word should be at 16bit position
                 NotifyClientOnUpdateProgress(@"Checking flash pointer (low word).");
-                tempmem = _efiInterface.ReadRegister(10, out wasOK);
+                tempmem = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetFlashAddressLw, out wasOK);
 
                 if (wasOK)
                 {
@@ -420,7 +420,7 @@ namespace EFIService
 
                 // flash pointer high word
                 NotifyClientOnUpdateProgress(@"Checking flash pointer (high word).");
-                tempmem = _efiInterface.ReadRegister(11, out wasOK);
+                tempmem = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetFlashAddressHw, out wasOK);
 
                 if (wasOK)
                 {
@@ -458,17 +458,17 @@ namespace EFIService
                 NotifyClientOnUpdateProgress(@"Closing communication to baseboard.");
                 if (bUpdateLoader)
                 {
-                    _efiInterface.WriteRegister(8, 0x0080, true);
+                    _efiInterface.WriteRegister(BaseBoardRegisters.RegOffsetFlashControl, BaseBoardRegisters.RegMaskFlashControlEndUpdateLdr, true);
                 }
                 else
                 {
-                    _efiInterface.WriteRegister(8, 0x0040, true); // BUS_CLOSE_BIT6
+                    _efiInterface.WriteRegister(BaseBoardRegisters.RegOffsetFlashControl, BaseBoardRegisters.RegMaskFlashControlEndUpdateRw, true); // BUS_CLOSE_BIT6
                 }
 
 
 
                 // waiting for confirmation
-                tempmem = _efiInterface.ReadRegister(9, out wasOK);
+                tempmem = _efiInterface.ReadRegister(BaseBoardRegisters.RegOffsetFlashStatus, out wasOK);
 
                 if (wasOK)
                 {
@@ -492,7 +492,7 @@ namespace EFIService
                 if (bUpdateLoader)
                 {
                     // reset loader
-                    _efiInterface.WriteRegister(8, 0x0400, true);
+                    _efiInterface.WriteRegister(BaseBoardRegisters.RegOffsetFlashControl, BaseBoardRegisters.RegMaskFlashControlSwToRun, true);
                 }
 
             }
