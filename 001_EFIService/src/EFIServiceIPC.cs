@@ -117,14 +117,14 @@ namespace EFIService
 
                 // trashing all notification queued during previous client session
                 string nxtMsg;
-                int metathrashcount = 0;
+                int purgedCount = 0;
                 while (_efiNotificationMsgQueue.TryDequeue(out nxtMsg))
                 {
-                    metathrashcount++;
+                    purgedCount++;
                 }
 
                 _efiLogConsumer.WriteEntry(
-                    $@"[NOTIF IPC]: {metathrashcount} notifications were purged",
+                    $@"[NOTIF IPC]: {purgedCount} notifications were purged",
                     EventLogEntryType.Information, 20, 0);
 
                 while (isConnected && !_efiNotificationsWorker.CancellationPending)
