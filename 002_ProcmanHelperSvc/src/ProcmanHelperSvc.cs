@@ -154,7 +154,7 @@ namespace ProcmanHelperSvc
         {
             _ProcmanHelper = _base;
             // UWF WMI classes live in this embedded namespace, not in the default root\cimv2.
-            ManagementScope _scope = new ManagementScope(@"root\standardcimv2\embedded");
+            ManagementScope _scope = new ManagementScope(UWFFilterComponent.UWF_NAMESPACE);
             // Get UWF Volume class.
             UWF_Volume = new ManagementClass(_scope.Path.Path, "UWF_Volume", null);
             UWF_Filter = new UWFFilterComponent();
